@@ -1,0 +1,9 @@
+namespace AshesOfGrace.Combat;
+
+public enum AttackShape
+{
+    Arc,
+    Cone,
+    Line,
+    Circle
+}
