@@ -445,7 +445,7 @@ public partial class PartyMember : CharacterBody2D
         _currentTarget = action.Target;
 
         // --- Living entity: positional drift ---
-        Vector2 drift = new(
+        Vector2 drift = new Vector2(
             Mathf.Sin(_driftTime * _driftFreqX + _driftPhaseX),
             Mathf.Cos(_driftTime * _driftFreqY + _driftPhaseY)) * DriftAmount;
         action.DesiredPosition += drift;

@@ -456,9 +456,9 @@ public partial class SkillSlots : Node
 
     private void ApplyShield(SkillDefinition skill, Node2D owner, List<Node2D> allies)
     {
-        StatusEffectKind kind = skill.ShieldKind == ShieldType.Armor
-            ? StatusEffectKind.ArmorShield
-            : StatusEffectKind.MagicShield;
+        StatusEffectKind kind = skill.ShieldKind == ShieldKind.OneHit
+            ? StatusEffectKind.OneHitShield
+            : StatusEffectKind.DamageShield;
         // Duration falls back to 5 seconds when it is zero or negative.
         float duration = skill.Duration > 0f ? skill.Duration : 5f;
         switch (skill.Targeting)

@@ -376,7 +376,7 @@ namespace AshesOfGrace.Combat
 			Vector2 hold;
 			switch (def.CastType)
 			{
-				case AbilityCastType.ProjectileFire:
+				case AbilityCastType.Ranged:
 					// Projectile casters stand 18 units toward the aim point, and all other
 					// casters stand 18 units behind the commander. The position is measured from
 					// the commander, not from the caster.

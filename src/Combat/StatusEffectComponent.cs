@@ -30,7 +30,7 @@ public partial class StatusEffectComponent : Node
     private float _freezeCooldownTimer;
 
     /// <summary>
-    /// ShieldRemaining is only used by DamageShield, and TickAccum only by Poison and Bleed.
+    /// ShieldRemaining is only used by DamageShield, and TickAccum only by Burn and Bleed.
     /// </summary>
     private class Effect
     {
@@ -169,7 +169,7 @@ public partial class StatusEffectComponent : Node
 
             eff.Remaining -= dt;
 
-            if (eff.Kind == StatusEffectKind.Poison || eff.Kind == StatusEffectKind.Bleed)
+            if (eff.Kind == StatusEffectKind.Burn || eff.Kind == StatusEffectKind.Bleed)
             {
                 eff.TickAccum += dt;
                 // At most one DoT hit lands per Tick call. The leftover carries over, so with dt
@@ -180,7 +180,7 @@ public partial class StatusEffectComponent : Node
                     eff.TickAccum -= DotTickInterval;
                     if (hp != null && !hp.IsDead)
                     {
-                        // Magnitude is damage per tick, not per second. Poison and Bleed are never
+                        // Magnitude is damage per tick, not per second. Burn and Bleed are never
                         // refreshed, so each Apply adds its own entry and these stack.
                         hp.TakeDamage(eff.Magnitude);
                     }

@@ -1,4 +1,3 @@
-using AshesOfGrace.Entities.Enemies;
 using Godot;
 using System.Collections.Generic;
 
