@@ -281,12 +281,13 @@ public partial class SkillSlots : Node
                 Node2D wounded = FindWoundedAlly(owner, allies, skill.Range);
                 return wounded is not null;
             case SkillTargeting.Self:
-                // Self heals and shields wait until the owner is under 70% HP. Other self skills
-                // fire whenever they are charged.
+                // Self heals and shields wait until the owner is under 70% of the resource it loses,
+                // composure for a party member and HP for others. Other self skills fire whenever
+                // they are charged.
                 if (skill.Effect == SkillEffect.Heal || skill.Effect == SkillEffect.Shield)
                 {
-                    HealthComponent hc = owner.GetNodeOrNull<HealthComponent>("HealthComponent");
-                    return hc is not null && hc.HpPercent < 0.7f;
+                    float resourcePercent = AllyResourcePercent(owner);
+                    return resourcePercent >= 0f && resourcePercent < 0.7f;
                 }
                 return true;
         }

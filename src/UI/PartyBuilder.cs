@@ -346,9 +346,13 @@ public partial class PartyBuilder : Control
     private void RefreshMembersColumn()
     {
         // Rows are rebuilt from scratch on every refresh, not patched, so the roster always
-        // matches _classOn and _chosenPassives.
+        // matches _classOn and _chosenPassives. The old rows leave the column before they are
+        // freed, so the empty check below doesn't count them.
         foreach (Node child in _membersColumn.GetChildren())
+        {
+            _membersColumn.RemoveChild(child);
             child.QueueFree();
+        }
 
         foreach (ClassFamily fam in Enum.GetValues(typeof(ClassFamily)))
         {
