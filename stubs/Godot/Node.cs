@@ -104,7 +104,9 @@ public class Node : GodotObject
 
     public void AddToGroup(StringName group, bool persistent = false)
     {
-        if (!_groups.Contains(group)) _groups.Add(group);
+        if (_groups.Contains(group)) return;
+        _groups.Add(group);
+        _tree?.MarkDirty();
     }
 
     public bool IsInGroup(StringName group) => _groups.Contains(group);

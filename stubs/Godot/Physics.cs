@@ -31,9 +31,6 @@ public class CollisionObject2D : Node2D
 
     internal IEnumerable<(Shape2D Shape, Vector2 Centre)> Shapes() =>
         Children.OfType<CollisionShape2D>().Where(c => c.Shape != null).Select(c => (c.Shape!, c.GlobalPosition));
-
-    internal bool Overlaps(CollisionObject2D other) =>
-        Shapes().Any(a => other.Shapes().Any(b => Physics.Overlap(a.Shape, a.Centre, b.Shape, b.Centre)));
 }
 
 public class PhysicsBody2D : CollisionObject2D { }
@@ -55,9 +52,9 @@ public class CharacterBody2D : PhysicsBody2D
     {
         var motion = Velocity * (float)GetPhysicsProcessDeltaTime();
         if (motion == Vector2.Zero || !IsInsideTree) return false;
-        var blockers = GetTree().NodesInTreeOrder().OfType<StaticBody2D>()
-            .Where(b => (b.CollisionLayer & CollisionMask) != 0)
-            .SelectMany(b => b.Shapes()).ToList();
+        var blockers = GetTree().StaticShapes()
+            .Where(s => (s.Body.CollisionLayer & CollisionMask) != 0)
+            .Select(s => (s.Shape, s.Centre)).ToList();
         var own = Shapes().Select(s => (s.Shape, Offset: s.Centre - GlobalPosition)).ToList();
         if (blockers.Count == 0 || own.Count == 0)
         {
@@ -120,9 +117,18 @@ internal static class Physics
     {
         var nodes = tree.NodesInTreeOrder();
         var bodies = nodes.OfType<PhysicsBody2D>().ToArray();
+        var bodyShapes = new Dictionary<PhysicsBody2D, List<(Shape2D Shape, Vector2 Centre)>>();
         foreach (var area in nodes.OfType<Area2D>().ToArray())
         {
-            var now = bodies.Where(b => (b.CollisionLayer & area.CollisionMask) != 0 && area.Overlaps(b)).Cast<Node2D>().ToList();
+            List<(Shape2D Shape, Vector2 Centre)>? own = null;
+            var now = new List<Node2D>();
+            foreach (var body in bodies)
+            {
+                if ((body.CollisionLayer & area.CollisionMask) == 0) continue;
+                own ??= area.Shapes().ToList();
+                if (!bodyShapes.TryGetValue(body, out var shapes)) bodyShapes[body] = shapes = body.Shapes().ToList();
+                if (own.Any(a => shapes.Any(b => Overlap(a.Shape, a.Centre, b.Shape, b.Centre)))) now.Add(body);
+            }
             var entered = now.Except(area.OverlappingBodies).ToList();
             area.OverlappingBodies = now;
             foreach (var body in entered)

@@ -15,6 +15,8 @@ public class SceneTree : GodotObject
     private readonly List<Node> _deleteQueue = new();
     private readonly List<SceneTreeTimer> _timers = new();
     private List<Node>? _treeOrder;
+    private Dictionary<string, List<Node>>? _groups;
+    private List<(StaticBody2D Body, Shape2D Shape, Vector2 Centre)>? _staticShapes;
     private string? _pendingScene;
 
     public Window Root { get; }
@@ -38,10 +40,27 @@ public class SceneTree : GodotObject
         return Error.Ok;
     }
 
-    public Collections.Array<Node> GetNodesInGroup(StringName group) =>
-        new(NodesInTreeOrder().Where(n => n.IsInGroup(group)));
+    public Collections.Array<Node> GetNodesInGroup(StringName group) => new(GroupMembers(group));
 
-    public Node? GetFirstNodeInGroup(StringName group) => NodesInTreeOrder().FirstOrDefault(n => n.IsInGroup(group));
+    public Node? GetFirstNodeInGroup(StringName group) => GroupMembers(group).FirstOrDefault();
+
+    /// <summary>The group's nodes in tree order, kept until the tree changes.</summary>
+    private List<Node> GroupMembers(string group)
+    {
+        if (_groups == null)
+        {
+            _groups = new Dictionary<string, List<Node>>();
+            foreach (var node in NodesInTreeOrder())
+            {
+                foreach (var name in node.Groups)
+                {
+                    if (!_groups.TryGetValue(name, out var members)) _groups[name] = members = new List<Node>();
+                    members.Add(node);
+                }
+            }
+        }
+        return _groups.TryGetValue(group, out var list) ? list : new List<Node>();
+    }
 
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
@@ -50,7 +69,16 @@ public class SceneTree : GodotObject
         return timer;
     }
 
-    internal void MarkDirty() => _treeOrder = null;
+    internal void MarkDirty()
+    {
+        _treeOrder = null;
+        _groups = null;
+        _staticShapes = null;
+    }
+
+    /// <summary>The static bodies' shapes, placed once a frame or when the tree changes.</summary>
+    internal List<(StaticBody2D Body, Shape2D Shape, Vector2 Centre)> StaticShapes() =>
+        _staticShapes ??= NodesInTreeOrder().OfType<StaticBody2D>().SelectMany(b => b.Shapes().Select(s => (b, s.Shape, s.Centre))).ToList();
 
     internal List<Node> NodesInTreeOrder()
     {
@@ -81,6 +109,7 @@ public class SceneTree : GodotObject
 
         double scaled = delta * Engine.TimeScale;
         PhysicsDelta = scaled;
+        _staticShapes = null;
         foreach (var node in NodesInTreeOrder().ToArray())
         {
             if (node.IsInsideTree) node._Process(scaled);
