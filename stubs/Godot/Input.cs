@@ -20,8 +20,7 @@ public enum MouseButton
 {
     None,
     Left,
-    Right,
-    Middle
+    Right
 }
 
 public class InputEvent : Resource
@@ -93,8 +92,6 @@ public static class Input
 
     /// <summary>Feeds an event as if it came from a device; it is handled on the next frame.</summary>
     public static void ParseInputEvent(InputEvent @event) => Queue.Add(@event);
-
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => Pressed.Contains(action);
 
     /// <summary>True in the frame the action was pressed, even when it was released in that frame too.</summary>
     public static bool IsActionJustPressed(StringName action, bool exactMatch = false) =>

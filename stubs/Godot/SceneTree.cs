@@ -101,7 +101,7 @@ public class SceneTree : GodotObject
     /// One frame: queued input, _Process and _PhysicsProcess with scaled delta, physics, timers,
     /// _Draw for nodes that asked, deferred calls, frees, then a pending scene change.
     /// </summary>
-    internal void Iterate(double delta)
+    public void Iterate(double delta)
     {
         Input.BeginFrame();
         foreach (var @event in Input.TakeQueuedEvents())

@@ -8,8 +8,7 @@ namespace Godot
 {
     public enum Error
     {
-        Ok,
-        Failed
+        Ok
     }
 
     public struct Variant : IEquatable<Variant>
@@ -42,7 +41,6 @@ namespace Godot
         public readonly int AsInt32() => Convert.ToInt32(_value ?? 0);
         public readonly float AsSingle() => Convert.ToSingle(_value ?? 0f);
         public readonly string AsString() => _value?.ToString() ?? "";
-        public readonly GodotObject? AsGodotObject() => _value as GodotObject;
         public readonly Collections.Dictionary AsGodotDictionary() => _value as Collections.Dictionary ?? new Collections.Dictionary();
 
         public static implicit operator Variant(bool from) => new(Type.Bool, from);
