@@ -45,7 +45,6 @@ public class Control : CanvasItem
     private Vector2 _size;
 
     internal Dictionary<string, object> ThemeOverrides { get; } = new();
-    internal Control? DragPreview { get; private set; }
 
     public float AnchorLeft { get; set; }
     public float AnchorTop { get; set; }
@@ -84,7 +83,8 @@ public class Control : CanvasItem
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.MinSize, int margin = 0) =>
         AnchorsPreset = (int)preset;
 
-    public void SetDragPreview(Control control) => DragPreview = control;
+    /// <summary>Nothing is drawn, so the preview is not kept.</summary>
+    public void SetDragPreview(Control control) { }
 
     public virtual Variant _GetDragData(Vector2 atPosition) => default;
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => false;
