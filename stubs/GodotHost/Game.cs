@@ -39,13 +39,15 @@ public sealed class Game : IDisposable
 
     /// <summary>
     /// Calls the game's entry point, registers the scenes, fills the input map, adds the autoloads
-    /// under /root and opens the main scene. Fails when the entry point doesn't answer True.
+    /// under /root and opens the main scene, or the scene given. Fails when the entry point doesn't
+    /// answer True or no scene is registered under the path.
     /// </summary>
-    public static Game Start()
+    public static Game Start(string scene = ProjectSettings.MainScene)
     {
         if (!EntryResult.Value)
             throw new InvalidOperationException("godotsharp_game_main_init answered False: the game's scripts did not load.");
         Scenes.Register();
+        var packed = GD.Load<PackedScene>(scene) ?? throw new InvalidOperationException($"no scene is registered under {scene}");
         ProjectSettings.FillInputMap();
         var tree = new SceneTree();
         foreach (var (name, create) in ProjectSettings.Autoloads)
@@ -54,7 +56,7 @@ public sealed class Game : IDisposable
             node.Name = name;
             tree.Root.AddChild(node);
         }
-        var main = GD.Load<PackedScene>(ProjectSettings.MainScene).Instantiate<Node>();
+        var main = packed.Instantiate<Node>();
         tree.CurrentScene = main;
         tree.Root.AddChild(main);
         return new Game(tree);

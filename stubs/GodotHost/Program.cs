@@ -1,5 +1,6 @@
-// Stand-in for the Godot engine's player: runs the game and reads one command a line from standard
-// input until its end or "quit", stepping frames at 60 a second meanwhile.
+// Stand-in for the Godot engine's player: runs the game, or the res:// scene named as its first
+// argument, and reads one command a line from standard input until its end or "quit", stepping
+// frames at 60 a second meanwhile.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -8,12 +9,12 @@ namespace GodotHost;
 
 public static class Program
 {
-    public static int Main()
+    public static int Main(string[] args)
     {
         Game game;
         try
         {
-            game = Game.Start();
+            game = Game.Start(args.Length > 0 ? args[0] : ProjectSettings.MainScene);
         }
         catch (InvalidOperationException e)
         {

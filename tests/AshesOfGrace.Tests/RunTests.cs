@@ -5,6 +5,7 @@ using AshesOfGrace.Core;
 using AshesOfGrace.UI;
 using AshesOfGrace.World;
 using Godot;
+using GodotHost;
 using Xunit;
 
 namespace AshesOfGrace.Tests;
@@ -14,7 +15,9 @@ public class RunTests
     [Fact]
     public void ARunWithNoPartyConfiguredHasTheDefaultsAFloorTheHudAndFog()
     {
-        using var game = Play.StartDefaultRun();
+        PartySetup.Reset();
+        using var game = Game.Start(Scenes.RunScene);
+        game.Step();
 
         Assert.Equal(new[] { ("Brand", ClassFamily.Soldier), ("Kael", ClassFamily.Rogue), ("Lyra", ClassFamily.Ranger), ("Iris", ClassFamily.Apprentice), ("Sera", ClassFamily.Healer) },
             game.Members().Select(m => (m.DisplayName, m.AssignedClass.Family)));
