@@ -128,12 +128,14 @@ namespace AshesOfGrace.World
             if (_pendingTypes.Count == 0) return;
 
             var type = _pendingTypes.Dequeue();
+            // The replacement counts as alive from here, so the room can't clear while it is on
+            // its way.
+            _enemiesAlive++;
             var localPos = EnemySpawnPoints.Count > 0
                 ? EnemySpawnPoints[(int)(_rng.Randi() % EnemySpawnPoints.Count)]
                 : PickSpawnPosition((int)_rng.Randi() % 8);
 
-            // The delay timer and the telegraph both come before the replacement appears, so
-            // _enemiesAlive can briefly reach zero while a spawn is still on its way.
+            // The delay timer and the telegraph both come before the replacement appears.
             GetTree().CreateTimer(SpawnDelay, processAlways: true, processInPhysics: false, ignoreTimeScale: false)
                 .Timeout += () =>
                 {
@@ -152,9 +154,6 @@ namespace AshesOfGrace.World
                             enemy.PathGrid = PathGrid;
                             enemy.GetNodeOrNull<HealthComponent>("HealthComponent")?.Connect(
                                 HealthComponent.SignalName.Died, Callable.From(() => OnEnemyDied()));
-                            // The replacement is counted only when the telegraph actually spawns
-                            // it.
-                            _enemiesAlive++;
                         }
                     };
 

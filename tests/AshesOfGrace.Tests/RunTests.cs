@@ -56,6 +56,9 @@ public class RunTests
         Assert.Equal(8 * kills, game.RunManager().Gold);
         Assert.Equal(2, game.RunManager().RoomsCleared);
         Assert.Equal(0u, gate.CollisionLayer);
+        // Every enemy of the room came and died before it cleared: no replacement follows.
+        game.Step(180);
+        Assert.DoesNotContain(Play.All<Enemy>(rooms[0]), e => !e.Health().IsDead);
     }
 
     [Fact]
