@@ -24,9 +24,10 @@ namespace AshesOfGrace.UI
         {
             // A null Slots reads as 0, so an unbound bar draws empty rather than throwing.
             float pct = Slots?.GetChargePercent(SlotIndex) ?? 0f;
-            // Redraws only when the charge moves by more than 1%, so a bar that isn't changing
-            // costs no draw calls; smaller steps show up once they accumulate past the threshold.
-            if (Mathf.Abs(pct - _lastChargePercent) > 0.01f)
+            // Redraws only when the charge moves by more than 1% or reaches or leaves full, so a
+            // bar that isn't changing costs no draw calls; smaller steps show up once they
+            // accumulate past the threshold, and the ready look shows as soon as it is due.
+            if (Mathf.Abs(pct - _lastChargePercent) > 0.01f || (pct >= 1f) != (_lastChargePercent >= 1f))
             {
                 _lastChargePercent = pct;
                 QueueRedraw();
