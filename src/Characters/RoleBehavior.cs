@@ -368,11 +368,14 @@ namespace AshesOfGrace.Characters
         }
 
         /// <summary>
-        /// Every caller ends up at the commander's position with no target.
+        /// Every caller ends up forwardOffset ahead of the commander, along its facing, with no
+        /// target.
         /// </summary>
         private static RoleAction Follow(PartyMember self, Node2D commander, float forwardOffset)
         {
             Vector2 desired = commander.GlobalPosition;
+            if (commander is Combat.Commander cmd)
+                desired += cmd.FacingDirection * forwardOffset;
 
             return new RoleAction
             {
