@@ -495,13 +495,13 @@ public partial class Enemy : CharacterBody2D
 
     private void UpdateTarget()
     {
-        // A live target is kept regardless of distance. It is only dropped when freed, dead or
-        // downed.
+        // A live target is kept until it is freed, dead, downed or beyond DeaggroRange.
         if (_aggrod && _target != null)
         {
             bool invalid = !GodotObject.IsInstanceValid(_target);
             if (!invalid)
             {
+                if (GlobalPosition.DistanceTo(_target.GlobalPosition) > DeaggroRange) invalid = true;
                 var hc = _target.GetNodeOrNull<HealthComponent>("HealthComponent");
                 if (hc != null && hc.IsDead) invalid = true;
                 if (_target is PartyMember pm && pm.IsDowned) invalid = true;
