@@ -18,6 +18,7 @@ public partial class CombatHUD : CanvasLayer
     private readonly List<Label> _composureStatusLabels = new List<Label>();
     private VBoxContainer _partyBars;
     private readonly List<ActiveAbilitySlotUI> _abilitySlots = new List<ActiveAbilitySlotUI>();
+    private HBoxContainer _abilityBar;
     private ProgressBar _commanderHpBar;
     private Label _dodgeLabel;
     private Label _goldLabel;
@@ -31,8 +32,8 @@ public partial class CombatHUD : CanvasLayer
     private int _lastFloor = -1;
 
     /// <summary>
-    /// Each call builds and adds a new ability bar, so the bar reflects the slots the manager holds
-    /// at that moment.
+    /// Each call replaces the ability bar with a new one, so the bar reflects the slots the manager
+    /// holds at that moment.
     /// </summary>
     public void SetAbilityManager(ActiveAbilityManager mgr) { _abilityManager = mgr; BuildAbilityBar(); }
 
@@ -40,7 +41,9 @@ public partial class CombatHUD : CanvasLayer
     {
         // With no manager there are no slots to read, so no bar is created.
         if (_abilityManager == null) return;
-        var bar = new HBoxContainer();
+        _abilityBar?.QueueFree();
+        _abilitySlots.Clear();
+        var bar = _abilityBar = new HBoxContainer();
         bar.AnchorLeft = 0.5f; bar.AnchorRight = 0.5f; bar.AnchorTop = 1f; bar.AnchorBottom = 1f;
         // The bar is centred horizontally, 720 px wide and 90 px tall, with its bottom edge 20 px
         // above the screen bottom. Four 130 px slots plus three 12 px gaps take 556 px, so they
