@@ -759,6 +759,8 @@ public partial class PartyMember : CharacterBody2D
                 return;
             }
         }
+        // A downed member takes no stun or knockback either, so none is waiting at its revival.
+        if (IsDowned) return;
 
         // Stun scales with the hit after the damage multiplier: 0.0625 + amount × 0.0125, clamped
         // to 0.0625 to 0.3. A 12 hit gives 0.2125s, and any hit of about 19 or more caps at 0.3s.
