@@ -100,12 +100,18 @@ public class CombatTests
         game.Place(centre);
         game.Step(240);
 
-        // No threat: the guard stands ahead of the commander, who faces down, the support stands
-        // back from it, and the others rally on it.
+        // No threat: the guard stands 60 ahead of the commander, who faces down, the skirmisher 30
+        // ahead, the support back from it, and the backline on it. Members sway up to 14 on each
+        // axis, so the skirmisher's and the backline's places are averaged over six seconds.
         Assert.InRange(game.Member(ClassFamily.Soldier).GlobalPosition.DistanceTo(centre + new Vector2(0, 60)), 0f, 30f);
         Assert.InRange(game.Member(ClassFamily.Healer).GlobalPosition.DistanceTo(centre), 60f, 100f);
-        foreach (var member in game.Members().Where(m => m.AssignedRole is Role.Skirmish or Role.Backline))
-            Assert.InRange(member.GlobalPosition.DistanceTo(centre), 0f, 35f);
+        var followers = game.Members().Where(m => m.AssignedRole is Role.Skirmish or Role.Backline).ToList();
+        var sums = new Vector2[followers.Count];
+        for (int frame = 0; frame < 720; frame++, game.Step())
+            for (int i = 0; i < followers.Count; i++)
+                sums[i] += followers[i].GlobalPosition - centre;
+        for (int i = 0; i < followers.Count; i++)
+            Assert.InRange((sums[i] / 720f).DistanceTo(followers[i].AssignedRole == Role.Skirmish ? new Vector2(0, 30) : Vector2.Zero), 0f, 15f);
 
         var enemy = game.Spawn(EnemyType.Charger, centre + new Vector2(90, 0));
         Assert.True(game.StepUntil(() => enemy.Health().IsDead, 1800));
