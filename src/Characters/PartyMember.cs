@@ -237,7 +237,7 @@ public partial class PartyMember : CharacterBody2D
         "Documents/Projects/ashes-of-grace/danger_debug.log");
     private static bool _logCleared = false;
 
-    private static void _LogDanger(string msg)
+    private static void LogDanger(string msg)
     {
         try
         {
@@ -474,7 +474,7 @@ public partial class PartyMember : CharacterBody2D
             Vector2 before = action.DesiredPosition;
             action.DesiredPosition = AdjustForDanger(action.DesiredPosition, enemies);
             if (before.DistanceTo(action.DesiredPosition) > 2f)
-                _LogDanger($"[DANGER] {DisplayName} adjusted by {before.DistanceTo(action.DesiredPosition):F0}px evading={_isEvadingDanger} src={_lastDangerSource}");
+                LogDanger($"[DANGER] {DisplayName} adjusted by {before.DistanceTo(action.DesiredPosition):F0}px evading={_isEvadingDanger} src={_lastDangerSource}");
         }
 
         // Skill check before attack
@@ -519,7 +519,7 @@ public partial class PartyMember : CharacterBody2D
             bool selfInside = aoe.IsPointInside(GlobalPosition);
 
             if (selfInside)
-                _LogDanger($"[AOE] {DisplayName} INSIDE zone, timeLeft={timeLeft:F2}s, shape={aoe.Shape}, pos={GlobalPosition}, zonePos={aoe.GlobalPosition}");
+                LogDanger($"[AOE] {DisplayName} INSIDE zone, timeLeft={timeLeft:F2}s, shape={aoe.Shape}, pos={GlobalPosition}, zonePos={aoe.GlobalPosition}");
 
             // Standing inside a zone overrides the goal outright and marks evasion, which makes
             // movement unsmoothed and stops the attack-stop slowdown.

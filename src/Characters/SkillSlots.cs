@@ -375,9 +375,9 @@ public partial class SkillSlots : Node
                 }
                 break;
             case SkillEffect.KiteHop:
-                if (owner is PartyMember kiBoomer)
+                if (owner is PartyMember kiter)
                 {
-                    ApplyKiteHop(kiBoomer, skill);
+                    ApplyKiteHop(kiter, skill);
                 }
                 break;
             // Always-Active skills are equipped via SetSkill, not executed here.

@@ -36,8 +36,8 @@ public partial class HealingZone : Node2D
         float fade = Mathf.Min(_age * 4f, 1f);
         // Fades out over the last 0.5 s; with Duration 3, alpha is 1 until age 2.5 and reaches 0
         // at age 3.
-        float out1 = Mathf.Max(0f, 1f - (_age - (Duration - 0.5f)) / 0.5f);
-        float a = Mathf.Min(fade, out1);
+        float fadeOut = Mathf.Max(0f, 1f - (_age - (Duration - 0.5f)) / 0.5f);
+        float a = Mathf.Min(fade, fadeOut);
         DrawCircle(Vector2.Zero, Radius, new Color(0.95f, 0.85f, 0.30f, a * 0.18f));
         float pulse = 0.5f + 0.5f * Mathf.Sin(_age * 6f);
         DrawArc(Vector2.Zero, Radius, 0f, Mathf.Tau, 32,

@@ -46,13 +46,13 @@ public partial class TornadoZone : Node2D
             HealthComponent hp = enemy.GetNodeOrNull<HealthComponent>("HealthComponent");
             if (hp == null || hp.IsDead) continue;
 
-            Vector2 delta2 = GlobalPosition - enemy.GlobalPosition;
-            float dist = delta2.Length();
+            Vector2 toCenter = GlobalPosition - enemy.GlobalPosition;
+            float dist = toCenter.Length();
             if (dist > Radius) continue;
 
             // An enemy at the exact center gets no radial or spin direction, which avoids dividing
             // by a near-zero distance.
-            Vector2 radial = dist > 0.01f ? delta2 / dist : Vector2.Zero;
+            Vector2 radial = dist > 0.01f ? toCenter / dist : Vector2.Zero;
             // Rotating the inward direction 90 degrees gives the swirl; with defaults the pull is
             // 320 inward plus 90 sideways.
             Vector2 tangent = new Vector2(-radial.Y, radial.X);

@@ -106,8 +106,8 @@ namespace AshesOfGrace.World
             // tree.
             if (isBossEnemy)
             {
-                var boss_health = enemy.GetNodeOrNull<HealthComponent>("HealthComponent");
-                if (boss_health != null) boss_health.MaxHp = 150f;
+                var bossHealth = enemy.GetNodeOrNull<HealthComponent>("HealthComponent");
+                if (bossHealth != null) bossHealth.MaxHp = 150f;
                 enemy.Scale = Vector2.One * 1.8f;
             }
 
