@@ -39,9 +39,9 @@ public partial class PartyMember : CharacterBody2D
     }
 
     /// <summary>
-    /// The constant 2.5 dodge multiplier is always in here, whether or not a dodge boost is active.
+    /// Two and a half times the attack range, scaled by the class's detection multiplier.
     /// </summary>
-    public float DetectionRange => AttackRange * DodgeBoostMultiplier
+    public float DetectionRange => AttackRange * 2.5f
         * (AssignedClass?.DetectionRangeMultiplier ?? 1.0f);
 
     // ----- Composure (life bar + downed state) -----
@@ -578,9 +578,9 @@ public partial class PartyMember : CharacterBody2D
             if (projDist > ProjectileAwarenessRadius || projDist < 4f) continue;
             Vector2 projDir = proj.Direction.Normalized();
             // Projectile check: only projectiles heading roughly at us count, where the dot of
-            // direction-to-us and projectile heading is at least DodgeBoostDuration (0.4), that is
-            // within about 66 degrees of dead-on.
-            if (toUs.Normalized().Dot(projDir) < DodgeBoostDuration) continue;
+            // direction-to-us and projectile heading is at least 0.4, that is within about 66
+            // degrees of dead-on.
+            if (toUs.Normalized().Dot(projDir) < 0.4f) continue;
             // Perpendicular miss distance is the 2D cross product of toUs with the unit heading. A
             // projectile passing 10px off-line gives perpDist 10.
             float perpDist = Mathf.Abs(toUs.X * projDir.Y - toUs.Y * projDir.X);
@@ -708,8 +708,7 @@ public partial class PartyMember : CharacterBody2D
 
             float dist = GlobalPosition.DistanceTo(enemy.GlobalPosition);
             // Enemies are gathered out to 1.5 × DetectionRange, wider than FindNearestEnemy's
-            // plain range. DetectionRange already includes the 2.5 dodge factor, so it is 2.5 ×
-            // AttackRange × class multiplier.
+            // plain range. DetectionRange is already 2.5 × AttackRange × class multiplier.
             if (dist > detectionRange * 1.5f) continue; // Only consider enemies within broader range
             _cachedEnemies.Add(enemy);
         }

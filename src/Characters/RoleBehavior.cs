@@ -145,7 +145,7 @@ namespace AshesOfGrace.Characters
             // The 0.01 floor avoids dividing by zero when the enemy stands exactly on the
             // commander.
             var interceptDir = toRaw / Mathf.Max(dist, 0.01f);
-            float interceptDist = Mathf.Min(dist * BacklineBiasStrength, GuardMaxInterceptDist);
+            float interceptDist = Mathf.Min(dist * 0.6f, GuardMaxInterceptDist);
             interceptDist = Mathf.Max(interceptDist, GuardLeadDistance);
             var desired = commander.GlobalPosition + interceptDir * interceptDist;
             // The attack check uses the guard's own distance to the target, not the intercept
