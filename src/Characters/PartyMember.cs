@@ -745,8 +745,8 @@ public partial class PartyMember : CharacterBody2D
                 // A guardian takes one third of the damage on its own composure and this member
                 // takes two thirds. A 30 hit becomes 20 here and 10 on the guardian, and the
                 // guardian's share can down it.
-                composureDamage = amount * (2f / 3f);
-                guardian.AbsorbGuardianDamage(amount * (1f / 3f));
+                composureDamage = amount * GuardianRegistry.OriginalShare;
+                guardian.AbsorbGuardianDamage(amount * GuardianRegistry.SoldierShare);
             }
 
             CurrentComposure = Mathf.Max(CurrentComposure - composureDamage, 0f);

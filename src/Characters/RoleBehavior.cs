@@ -241,7 +241,7 @@ namespace AshesOfGrace.Characters
             }
 
             float distToEnemy = self.GlobalPosition.DistanceTo(target.GlobalPosition);
-            float idealRange = self.AttackRange * 0.85f;
+            float idealRange = self.AttackRange * BacklineIdealRange;
             // The threat can be a different enemy from the target; it is the unbiased nearest
             // enemy inside the ideal range.
             var threat       = FindNearestEnemyTo(self.GlobalPosition, enemies, idealRange);

@@ -40,8 +40,8 @@ public partial class HealthComponent : Node
             {
                 // With a guardian nearby, 30 damage sends 10 to the guardian and 20 to the
                 // commander.
-                guard.AbsorbGuardianDamage(amount * (1f / 3f));
-                amount *= 2f / 3f;
+                guard.AbsorbGuardianDamage(amount * GuardianRegistry.SoldierShare);
+                amount *= GuardianRegistry.OriginalShare;
             }
         }
 

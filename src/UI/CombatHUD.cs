@@ -55,7 +55,7 @@ public partial class CombatHUD : CanvasLayer
         // The hotkey label for slot i is keys[i], so this array must hold one entry per slot in
         // the loop below.
         string[] keys = { "Q", "E", "R", "F" };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < ActiveAbilityManager.SlotCount; i++)
         {
             var def = _abilityManager.GetSlot(i);
             // An empty slot still gets a tile, shown with a dash and a grey-blue colour, so the

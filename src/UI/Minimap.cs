@@ -56,7 +56,7 @@ public partial class Minimap : Control
         float maxX = float.MinValue, maxY = float.MinValue;
         // Each room is drawn as a square of twice this size centred on its position, and the
         // bounds are padded by it so edge rooms fit inside the map.
-        float roomWorldSize = 250;  // Approximate half room size in world units
+        float roomWorldSize = FloorGenerator.HalfRoom;
 
         foreach (var room in _floor.Rooms)
         {

@@ -160,9 +160,8 @@ public partial class FloorGenerator : Node2D
         room.PathGrid = PathGrid;
 
         var bg = new ColorRect();
-        // ±250 matches HalfRoom.
-        bg.OffsetLeft = -250; bg.OffsetTop = -250;
-        bg.OffsetRight = 250; bg.OffsetBottom = 250;
+        bg.OffsetLeft = -HalfRoom; bg.OffsetTop = -HalfRoom;
+        bg.OffsetRight = HalfRoom; bg.OffsetBottom = HalfRoom;
         bg.Color = GetFloorColor(type, floorNumber);
         room.AddChild(bg);
 

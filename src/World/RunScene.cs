@@ -88,7 +88,7 @@ namespace AshesOfGrace.World
                 // At most four hotkeys are read, one for each of the four ability_1..ability_4
                 // slots handled in _UnhandledInput. Extra entries are ignored and null entries
                 // leave their slot empty.
-                for (int i = 0; i < PartySetup.Hotkeys.Length && i < 4; i++)
+                for (int i = 0; i < PartySetup.Hotkeys.Length && i < ActiveAbilityManager.SlotCount; i++)
                 {
                     if (PartySetup.Hotkeys[i].HasValue)
                         _abilityManager.AssignSlot(i, PartySetup.Hotkeys[i]!.Value);
