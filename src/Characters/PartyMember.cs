@@ -508,7 +508,6 @@ public partial class PartyMember : CharacterBody2D
     {
         Vector2 result = desiredPos;
         _lastDangerSource = "none";
-        float selfMs = MoveSpeed;
 
         // 1. Hostile AOE zones (with anticipation)
         foreach (Node zone in GetTree().GetNodesInGroup("hostile_aoe"))
@@ -534,11 +533,10 @@ public partial class PartyMember : CharacterBody2D
             // Reroute only when we cannot reach the goal before detonation. At MoveSpeed 180 a
             // goal 90px away takes 0.5s, so a zone with 0.3s left moves the goal out. The Max with
             // 1 guards against zero speed.
-            float timeToReach = GlobalPosition.DistanceTo(result) / Mathf.Max(selfMs, 1f);
+            float timeToReach = GlobalPosition.DistanceTo(result) / Mathf.Max(MoveSpeed, 1f);
             if (timeToReach > timeLeft)
             {
-                Vector2 safe = aoe.GetNearestSafePosition(result, DangerMargin);
-                result = safe;
+                result = aoe.GetNearestSafePosition(result, DangerMargin);
                 _lastDangerSource = $"aoe_reroute({aoe.Shape})";
             }
         }

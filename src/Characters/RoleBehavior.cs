@@ -202,8 +202,7 @@ namespace AshesOfGrace.Characters
             // Example: AttackRange 100 gives an ideal range of 85; an enemy with threat radius 90
             // raises this to 105.
             float safeDist = Mathf.Max(idealRange, enemyThreatRadius + DangerMargin);
-            Vector2 awayDirClamped = -awayDir;
-            Vector2 desired = target.GlobalPosition + awayDirClamped * safeDist;
+            Vector2 desired = target.GlobalPosition - awayDir * safeDist;
 
             bool shouldAttack = self.GlobalPosition.DistanceTo(target.GlobalPosition) < self.AttackRange;
 

@@ -614,7 +614,7 @@ public partial class SkillSlots : Node
         for (int i = 0; i < segments; i++)
         {
             // This places 12 points, 30 degrees apart, on a circle of radius 16.
-            float ang = (float)System.Math.Tau * i / segments;
+            float ang = Mathf.Tau * i / segments;
             pts[i] = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * 16f;
         }
         ring.Polygon = pts;

@@ -24,7 +24,7 @@ public partial class AbilityPreview : Node2D
     public override void _Draw()
     {
         // Pulsing effect based on time
-        float pulse = 0.5f + 0.3f * Mathf.Sin((float)Time.GetTicksMsec() / 100f);
+        float pulse = 0.5f + 0.3f * Mathf.Sin(Time.GetTicksMsec() / 100f);
         // Fill alpha is fixed at 0.15 so the shape reads as a faint overlay; only the RGB of
         // PreviewColor is kept, its alpha is ignored here and below.
         var fillColor = new Color(PreviewColor.R, PreviewColor.G, PreviewColor.B, 0.15f);

@@ -40,7 +40,7 @@ namespace AshesOfGrace.UI
                 // so the outermost ring is fully transparent and the innermost is brightest.
                 for (int g = 6; g >= 1; g--)
                 {
-                    float fade = (float)g / 6f;
+                    float fade = g / 6f;
                     float haloOffset = g * 3f;
                     // Negative offsets draw outside the control's rect, so the halo needs room
                     // around the slot to stay visible.

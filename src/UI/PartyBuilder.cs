@@ -203,13 +203,10 @@ public partial class PartyBuilder : Control
         string[] keyNames = { "Q", "E", "R", "F" };
         for (int i = 0; i < 4; i++)
         {
-            // The loop index is copied so each slot gets its own value rather than sharing the
-            // counter.
-            int slot = i;
             var hk = new HotkeyDropSlot
             {
                 Label = keyNames[i],
-                SlotIndex = slot,
+                SlotIndex = i,
                 Builder = this,
             };
             hk.CustomMinimumSize = new Vector2(280, 140);
@@ -402,12 +399,10 @@ public partial class PartyBuilder : Control
             // list that was padded earlier, and those extra entries are never shown as slots.
             for (int i = 0; i < def.PassiveSlots; i++)
             {
-                // The index is copied per slot for the same reason as the hotkey loop.
-                int slot = i;
                 var ds = new PassiveDropSlot
                 {
                     OwnerFamily = fam,
-                    SlotIndex = slot,
+                    SlotIndex = i,
                     Builder = this,
                 };
                 ds.CustomMinimumSize = new Vector2(320, 70);
