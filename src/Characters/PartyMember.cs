@@ -319,7 +319,7 @@ public partial class PartyMember : CharacterBody2D
         _threatReactivity = reactivity;
         // This overwrite means the computed value above never takes effect, and danger avoidance
         // always runs.
-        _threatReactivity = 1.0f; // One-step: adventurers always respond to threats
+        _threatReactivity = 1.0f; // Adventurers always respond to threats
 
         // Configure skill slots and auto-assign starter passives
         _skillSlots.Configure(def.PassiveSlots);

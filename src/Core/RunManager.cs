@@ -75,7 +75,7 @@ namespace AshesOfGrace.Core
             {
                 EmitSignal(SignalName.FloorComplete, CurrentFloor);
 
-                // Floor 3 complete = Act 1 done = Vision 1 resolution
+                // Floor 3 complete = Act 1 done
                 if (CurrentFloor >= 3)
                 {
                     RunComplete = true;
