@@ -62,7 +62,7 @@ public partial class SwingAttack : Node2D
     {
         float aimAngle = Direction.Angle();
         // Collect candidates in arc, sort by distance, deal damage until MaxPierces is hit.
-        var hits = new System.Collections.Generic.List<(Node2D target, float dist)>();
+        var hits = new List<(Node2D target, float dist)>();
         foreach (var node in GetTree().GetNodesInGroup("enemies"))
         {
             if (node is not Node2D enemy || _hitTargets.Contains(enemy)) continue;

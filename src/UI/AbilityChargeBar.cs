@@ -116,8 +116,8 @@ namespace AshesOfGrace.UI
         /// </summary>
         public static Control MakeTooltip(string forText)
         {
-            Godot.PanelContainer panel = new Godot.PanelContainer();
-            Godot.StyleBoxFlat style = new Godot.StyleBoxFlat
+            PanelContainer panel = new PanelContainer();
+            StyleBoxFlat style = new StyleBoxFlat
             {
                 BgColor = new Color(0.08f, 0.08f, 0.14f, 0.97f),
                 BorderColor = new Color(0.55f, 0.6f, 0.75f, 1.0f),
@@ -128,11 +128,11 @@ namespace AshesOfGrace.UI
             style.ContentMarginLeft = 16f; style.ContentMarginRight = 16f;
             style.ContentMarginTop = 12f; style.ContentMarginBottom = 12f;
             panel.AddThemeStyleboxOverride("panel", style);
-            Godot.Label lbl = new Godot.Label
+            Label lbl = new Label
             {
                 Text = forText,
-                AutowrapMode = Godot.TextServer.AutowrapMode.Word,
-                CustomMinimumSize = new Godot.Vector2(620f, 0f)
+                AutowrapMode = TextServer.AutowrapMode.Word,
+                CustomMinimumSize = new Vector2(620f, 0f)
             };
             lbl.AddThemeFontSizeOverride("font_size", BodyFontSize);
             lbl.AddThemeColorOverride("font_color", new Color(0.95f, 0.95f, 1.0f, 1.0f));

@@ -265,7 +265,7 @@ public partial class PartyBuilder : Control
     /// the ability's whitelist. Empty allowed-set means "any class" — the
     /// ability is always permitted.
     /// </summary>
-    private bool IsAbilityAllowedByCurrentParty(System.Collections.Generic.ICollection<ClassFamily>? allowed)
+    private bool IsAbilityAllowedByCurrentParty(ICollection<ClassFamily>? allowed)
     {
         // A null or empty whitelist allows the ability for any party, including one with no
         // classes on at all. Such abilities therefore stay in the banks and on hotkeys even when

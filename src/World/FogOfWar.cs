@@ -124,7 +124,7 @@ public partial class FogOfWar : Node2D
 
     private void UpdateEnemyVisibility()
     {
-        foreach (Godot.Node node in GetTree().GetNodesInGroup("enemies"))
+        foreach (Node node in GetTree().GetNodesInGroup("enemies"))
         {
             if (node is Node2D enemy)
             {

@@ -24,7 +24,7 @@ namespace AshesOfGrace.World
         public bool Cleared { get; private set; }
         public int RoomIndex { get; set; }
         public PathGrid PathGrid { get; set; }
-        public System.Collections.Generic.List<Vector2> EnemySpawnPoints { get; } = new();
+        public List<Vector2> EnemySpawnPoints { get; } = new();
 
         [Signal] public delegate void RoomClearedEventHandler(int roomIndex);
         [Signal] public delegate void RoomActivatedEventHandler(int roomIndex);
